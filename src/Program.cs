@@ -25,10 +25,10 @@ namespace mudprocmon
 
 
         /// <summary>
-        /// Calling Start again without Stop replaces both watchers without stopping the old ones,
-        /// so events may be sent twice.
+        /// Stops the watchers already running first, so calling Start again sends no event twice.
         /// </summary>
         void Start() {
+            Stop();
             string WqlStartQuery = @"SELECT * FROM Win32_ProcessStartTrace";
             string WqlStopQuery = @"SELECT * FROM Win32_ProcessStopTrace";
 

@@ -31,15 +31,20 @@ namespace mudprocmon.Tests
         }
 
         [Fact]
-        public void StopSilencesTheReportsAndExitEndsTheProgram()
+        public void SecondStartReportsOnceStopSilencesAllAndExitEnds()
         {
-            UdpClient controller = Controller();
-            Send(controller, "START");
-            Send(controller, "STOP");
-            Send(controller, "STOP");
+            UdpClient first = Controller();
+            UdpClient second = Controller();
+            Send(first, "START");
+            Send(second, "START");
             RunSleep();
-            Assert.DoesNotContain("sleep", Names(controller));
-            Send(controller, "EXIT");
+            Assert.Equal(2, Names(second).Count(name => name == "sleep"));
+            Assert.DoesNotContain("sleep", Names(first));
+            Send(second, "STOP");
+            Send(second, "STOP");
+            RunSleep();
+            Assert.DoesNotContain("sleep", Names(first).Concat(Names(second)));
+            Send(second, "EXIT");
             Assert.True(monitor.WaitForExit(5000));
         }
 
