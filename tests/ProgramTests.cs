@@ -57,10 +57,10 @@ namespace mudprocmon.Tests
             }
         }
 
-        // Waits until the program listens on 127.0.0.1:10019, as Linux lists it.
+        // Waits (ten seconds at most) until the program listens on 127.0.0.1:10019.
         private static UdpClient Controller()
         {
-            while (!File.ReadAllText("/proc/net/udp").Contains(": 0100007F:2723"))
+            for (int tries = 0; tries < 100 && !File.ReadAllText("/proc/net/udp").Contains(": 0100007F:2723"); tries++)
             {
                 Thread.Sleep(100);
             }
