@@ -74,7 +74,7 @@ namespace mudprocmon.Tests
         private static void Send(UdpClient controller, string command)
         {
             controller.Send(Encoding.ASCII.GetBytes(command), command.Length);
-            Thread.Sleep(300);
+            Thread.Sleep(1000);
         }
 
         private static void RunSleep()
