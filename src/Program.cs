@@ -19,8 +19,8 @@ namespace mudprocmon
         /// </summary>
         private ManagementEventWatcher startWatch = null;
         private ManagementEventWatcher stopWatch = null;
-        static IPEndPoint sender2 = null;
-        static UdpClient client2;
+        static IPEndPoint lastSender = null;
+        static UdpClient client;
 
 
 
@@ -59,20 +59,20 @@ namespace mudprocmon
         static void Main(string[] args)
         {
             Byte[] received = new Byte[1024];
-            IPEndPoint sender = new IPEndPoint(IPAddress.Loopback, 10019);
+            IPEndPoint listenEndPoint = new IPEndPoint(IPAddress.Loopback, 10019);
 
             Program program = new Program();
 
-            client2 = new UdpClient(sender);
-            client2.Client.SendTimeout = 1000;
+            client = new UdpClient(listenEndPoint);
+            client.Client.SendTimeout = 1000;
             // The one-second receive timeout shows up as a SocketException, which is ignored so
             // the loop can check for a key press.
-            client2.Client.ReceiveTimeout = 1000;
+            client.Client.ReceiveTimeout = 1000;
 
             while (!Console.KeyAvailable) {
                 try
                 {
-                    received = client2.Receive(ref sender2);
+                    received = client.Receive(ref lastSender);
                     // Trim drops trailing newlines or spaces, so "START\n" still matches.
                     string text = Encoding.ASCII.GetString(received, 0, received.Length);
                     text = text.Trim();
@@ -110,14 +110,14 @@ namespace mudprocmon
             byte[] bytes = Encoding.ASCII.GetBytes(text);
             // Replies go to the endpoint that sent the last command, so a newer controller takes
             // over the event stream.
-            client2.Send(bytes, bytes.Length, sender2);
+            client.Send(bytes, bytes.Length, lastSender);
         }
 
         static void startWatch_EventArrived(object sender, EventArrivedEventArgs e)
         {
             String text = (String)(e.NewEvent.Properties["ProcessName"].Value);
             byte[] bytes = Encoding.ASCII.GetBytes(text);
-            client2.Send(bytes, bytes.Length, sender2);
+            client.Send(bytes, bytes.Length, lastSender);
         }
     }
 }
