@@ -58,7 +58,7 @@ namespace mudprocmon
 
         static void Main(string[] args)
         {
-            Byte[] received = new Byte[1024];
+            Byte[] received;
             IPEndPoint listenEndPoint = new IPEndPoint(IPAddress.Loopback, 10019);
 
             Program program = new Program();
