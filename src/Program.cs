@@ -45,7 +45,7 @@ namespace mudprocmon
         void Stop() {
             if (startWatch != null)
             {
-                    startWatch.Stop();
+                startWatch.Stop();
                 startWatch = null;
             }
             if (stopWatch != null)
@@ -53,8 +53,7 @@ namespace mudprocmon
                 stopWatch.Stop();
                 stopWatch = null;
             }
-
-}
+        }
 
         static void Main(string[] args)
         {
